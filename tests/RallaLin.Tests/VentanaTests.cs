@@ -115,7 +115,8 @@ namespace RallaLin.Tests
         public void Sin_runtime_avisa_y_cierra()
         {
             Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", Path.Combine(Datos, "sin-runtime"));
-            try { Correr(Responder); }
+            // The window must close itself: the harness closes it only after the last step.
+            try { Correr(Responder, () => Ventana == null); }
             finally { Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null); }
 
             Assert.Contains("«Microsoft Edge WebView2»", Assert.Single(avisos));
@@ -184,14 +185,20 @@ namespace RallaLin.Tests
         public void Ventana_nueva_no_se_abre_dentro()
         {
             bool atendida = false;
+            int ventanas = 0;
+            Uri source = null;
             Correr(Cargada, () =>
             {
                 Web.CoreWebView2.NewWindowRequested += (s, e) => atendida = e.Handled;
                 Web.CoreWebView2.PageOpensWindow("https://otra.example/");
-                return Application.OpenForms.Count == 1 && Web.Source.AbsoluteUri == "https://caja.example/";
+                ventanas = Application.OpenForms.Count;
+                source = Web.Source;
+                return true;
             });
 
             Assert.True(atendida);
+            Assert.Equal(1, ventanas);
+            Assert.Equal("https://caja.example/", source.AbsoluteUri);
         }
     }
 }
