@@ -122,8 +122,8 @@ namespace RallaLin
             s.PageWidth = 80.0 / 25.4;
             // Only a run of plain digits is taken, so double.Parse gets digits alone; a decimal or
             // negative "alto" is not matched as a whole number.
-            var mm = System.Text.RegularExpressions.Regex.Match(mensaje, "\"alto\"\\s*:\\s*(\\d+)");
-            double alto = mm.Success ? double.Parse(mm.Groups[1].Value) : 0;
+            var coincidencia = System.Text.RegularExpressions.Regex.Match(mensaje, "\"alto\"\\s*:\\s*(\\d+)");
+            double alto = coincidencia.Success ? double.Parse(coincidencia.Groups[1].Value) : 0;
             // Page height in inches: "alto" is read as CSS pixels at 96 per inch, plus 0.6 in of
             // slack, never below 2.5 in. Example: alto 480 gives 480/96 + 0.6 = 5.6 in; a missing
             // alto gives 0, so 2.5 in.
